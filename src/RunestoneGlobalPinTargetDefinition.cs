@@ -102,7 +102,7 @@ namespace UsefulRunestones
             return string.Join(", ", values);
         }
 
-        private static List<string> SplitShorthand(string rawValue)
+        internal static List<string> SplitShorthand(string rawValue)
         {
             List<string> parts = new();
             StringBuilder current = new();

@@ -39,7 +39,7 @@ namespace UsefulRunestones
             return value.Value.ToString("R", CultureInfo.InvariantCulture);
         }
 
-        internal static string? NormalizeOptionalString(string rawValue, bool acceptNullLiteral)
+        internal static string? NormalizeOptionalString(string rawValue, bool acceptNullLiteral = false)
         {
             string value = (rawValue ?? "").Trim();
             return value.Length == 0 || acceptNullLiteral && string.Equals(value, "null", StringComparison.OrdinalIgnoreCase)

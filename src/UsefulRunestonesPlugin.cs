@@ -140,7 +140,7 @@ namespace UsefulRunestones
             Sync.SourceOfTruthChanged -= HandleSourceOfTruthChanged;
             _watcher?.Dispose();
             _watcher = null;
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(ModGUID);
             Config.Save();
         }
 
