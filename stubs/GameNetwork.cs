@@ -154,15 +154,17 @@ public class ZRpc : IDisposable
     {
         try
         {
+            // Readable with nothing to read means the other side has closed.
             Socket socket = m_socket.Client;
-            if (socket.Poll(0, SelectMode.SelectRead) && socket.Available == 0)
+            int available = socket.Available;
+            if (available == 0 && socket.Poll(0, SelectMode.SelectRead) && socket.Available == 0)
             {
                 m_closed = true;
                 return;
             }
 
-            byte[] buffer = new byte[socket.Available];
-            int read = socket.Receive(buffer);
+            byte[] buffer = new byte[available];
+            int read = available > 0 ? socket.Receive(buffer) : 0;
             m_received.AddRange(buffer.Take(read));
         }
         catch (Exception exception) when (exception is SocketException || exception is ObjectDisposedException)
