@@ -24,7 +24,6 @@ namespace ServerSync
         /// Each entry's own value, kept while the server's value stands in for it.
         /// </summary>
         private readonly Dictionary<ConfigEntryBase, string> _localValues = new Dictionary<ConfigEntryBase, string>();
-        private OwnConfigEntryBase _lockingEntry;
 
         static ConfigSync()
         {
@@ -74,7 +73,6 @@ namespace ServerSync
         {
             SyncedConfigEntry<T> synced = AddConfigEntry(lockingConfig);
             synced.SynchronizedConfig = true;
-            _lockingEntry = synced;
             return synced;
         }
 

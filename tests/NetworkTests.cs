@@ -145,9 +145,11 @@ namespace UsefulRunestones.Tests
             using Process client = StartExample(example, "client 127.0.0.1:" + port, clientFolder, out StringBuilder clientOutput);
             client.StandardInput.Write("wait 1\nrunestone 100 100\nwait 1\nrunestone 110 105\nwait 1\n");
             client.StandardInput.Close();
-            Assert.True(client.WaitForExit(60000));
+            bool clientEnded = client.WaitForExit(60000);
             server.StandardInput.Close();
             server.WaitForExit(10000);
+
+            Assert.True(clientEnded);
 
             string output = Read(clientOutput);
             Assert.Contains("Loaded UsefulRunestones YAML from server sync", output);
