@@ -53,7 +53,8 @@ namespace UsefulRunestones.Example
             Console.WriteLine(Usage);
             while (true)
             {
-                ExampleWorld.RunFrames(1);
+                // The wait for input is the frame's pause, so frames run about fifty a second.
+                FrameLoop.Step();
                 if (!lines.TryTake(out string line, 20))
                 {
                     continue;

@@ -162,11 +162,17 @@ namespace BepInEx.Configuration
     {
         private readonly BepInPlugin _owner;
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
+        /// <summary>
+        /// The values in the file as it was when opened, by section and key; a save before every
+        /// entry is bound does not lose the rest.
+        /// </summary>
+        private readonly Dictionary<string, string> _savedValues;
 
         public ConfigFile(string configPath, BepInPlugin owner)
         {
             ConfigFilePath = configPath;
             _owner = owner;
+            _savedValues = ReadSavedValues();
         }
 
         public string ConfigFilePath { get; }
@@ -179,7 +185,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
-            if (ReadSavedValues().TryGetValue(section + "\n" + key, out string saved))
+            if (_savedValues.TryGetValue(section + "\n" + key, out string saved))
             {
                 try
                 {

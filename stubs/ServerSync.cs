@@ -86,9 +86,10 @@ namespace ServerSync
                 return;
             }
 
+            ZPackage package = CreatePackage(new[] { value }, Enumerable.Empty<OwnConfigEntryBase>());
             foreach (ZNetPeer peer in ZNet.instance.GetPeers())
             {
-                peer.m_rpc.Invoke(RpcName, CreatePackage(new[] { value }, Enumerable.Empty<OwnConfigEntryBase>()));
+                peer.m_rpc.Invoke(RpcName, package);
             }
         }
 
