@@ -45,7 +45,7 @@ namespace UsefulRunestones
             MinimumRequiredVersion = ModVersion
         };
 
-        internal static readonly ManualLogSource UsefulRunestonesLogger = Logger.CreateLogSource(ModName);
+        internal static readonly ManualLogSource UsefulRunestonesLogger = BepInEx.Logging.Logger.CreateLogSource(ModName);
         private readonly Harmony _harmony = new(ModGUID);
 
         /// <summary>
