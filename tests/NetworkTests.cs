@@ -143,7 +143,8 @@ namespace UsefulRunestones.Tests
             }
 
             using Process client = StartExample(example, "client 127.0.0.1:" + port, clientFolder, out StringBuilder clientOutput);
-            client.StandardInput.Write("wait 1\nrunestone 100 100\nwait 1\nrunestone 110 105\nwait 1\n");
+            // The server takes at most one request a second, so the two touches are two seconds apart.
+            client.StandardInput.Write("wait 1\nrunestone 100 100\nwait 2\nrunestone 110 105\nwait 1\n");
             client.StandardInput.Close();
             bool clientEnded = client.WaitForExit(60000);
             server.StandardInput.Close();
