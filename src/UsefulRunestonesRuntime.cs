@@ -1163,14 +1163,13 @@ namespace UsefulRunestones
             VegvisirGlobalEffectsDefinition definition)
         {
             List<VegvisirGlobalEffectCandidate> candidates = new List<VegvisirGlobalEffectCandidate>();
-            // The cast lets ?? substitute an empty sequence for a null list.
-            foreach (VegvisirGlobalEffectsBiomeDefinition biomeDefinition in (IEnumerable<VegvisirGlobalEffectsBiomeDefinition>)definition.Biomes ?? Enumerable.Empty<VegvisirGlobalEffectsBiomeDefinition>())
+            foreach (VegvisirGlobalEffectsBiomeDefinition biomeDefinition in definition.Biomes ?? Enumerable.Empty<VegvisirGlobalEffectsBiomeDefinition>())
             {
                 // Several biome blocks can match one biome; their effects are concatenated in
                 // configuration order.
                 if (!MatchesVegvisirGlobalEffectBiome(sourceBiome, biomeDefinition)) continue;
 
-                foreach (VegvisirGlobalEffectDefinition effectDefinition in (IEnumerable<VegvisirGlobalEffectDefinition>)biomeDefinition.StatusEffects ?? Enumerable.Empty<VegvisirGlobalEffectDefinition>())
+                foreach (VegvisirGlobalEffectDefinition effectDefinition in biomeDefinition.StatusEffects ?? Enumerable.Empty<VegvisirGlobalEffectDefinition>())
                 {
                     // A missing weight counts as 1; zero and negative weights drop the entry.
                     float weight = effectDefinition.Weight ?? 1f;
@@ -1296,7 +1295,7 @@ namespace UsefulRunestones
 
         private static bool ShouldWaitForVegvisirGlobalEffectsBiomeResolution(VegvisirGlobalEffectsDefinition definition)
         {
-            foreach (VegvisirGlobalEffectsBiomeDefinition biomeDefinition in (IEnumerable<VegvisirGlobalEffectsBiomeDefinition>)definition.Biomes ?? Enumerable.Empty<VegvisirGlobalEffectsBiomeDefinition>())
+            foreach (VegvisirGlobalEffectsBiomeDefinition biomeDefinition in definition.Biomes ?? Enumerable.Empty<VegvisirGlobalEffectsBiomeDefinition>())
             {
                 string biomeToken = (biomeDefinition.Biome ?? "").Trim();
                 // Blocks without a biome never need to wait.
